@@ -10,7 +10,7 @@ using Verse.AI;
 
 namespace RimWorld
 {
-	public enum FoodPreferability { Undefined, RawBad, RawTasty, MealSimple, MealFine }
+	public enum FoodPreferability { Undefined, MealFine }
 
 	public sealed class MutantDef
 	{

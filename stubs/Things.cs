@@ -24,7 +24,7 @@ namespace Verse
 		}
 	}
 
-	public enum DevelopmentalStage { Baby, Child, Adult }
+	public enum DevelopmentalStage { Baby, Adult }
 
 	public static class DevelopmentalStageExtensions
 	{

@@ -8,7 +8,7 @@ namespace Verse.AI
 {
 	public enum JobCondition { None, Succeeded, Incompletable, InterruptForced }
 
-	public enum TargetIndex { None, A, B }
+	public enum TargetIndex { A, B }
 
 	public enum ToilCompleteMode { Instant, Delay, Never }
 

@@ -60,7 +60,6 @@ namespace Verse
 
 	public sealed class ModContentPack
 	{
-		public string Name;
 	}
 
 	public abstract class ModSettings
@@ -72,10 +71,9 @@ namespace Verse
 
 	public abstract class Mod
 	{
-		public readonly ModContentPack Content;
 		private ModSettings modSettings;
 
-		protected Mod(ModContentPack content) { Content = content; }
+		protected Mod(ModContentPack content) { }
 
 		private string SettingsFile => Path.Combine(ModLoader.SettingsFolder, GetType().Name + ".xml");
 
@@ -113,7 +111,7 @@ namespace Verse
 		public static void LoadMods(Assembly assembly)
 		{
 			foreach (Type type in assembly.GetTypes().Where(type => type.IsSubclassOf(typeof(Mod)) && !type.IsAbstract))
-				Mods.Add((Mod)Activator.CreateInstance(type, new ModContentPack { Name = assembly.GetName().Name }));
+				Mods.Add((Mod)Activator.CreateInstance(type, new ModContentPack()));
 			foreach (Type type in assembly.GetTypes().Where(type => type.IsDefined(typeof(StaticConstructorOnStartupAttribute), false)))
 				RuntimeHelpers.RunClassConstructor(type.TypeHandle);
 		}
