@@ -163,7 +163,7 @@ namespace BabiesEatAnything
 					return;
 				}
 				Thing thing = building_NutrientPasteDispenser.TryDispenseFood();
-				if (thing == null || actor.inventory == null || !actor.inventory.innerContainer.TryAdd(thing))
+				if (thing == null || actor.inventory == null || !actor.inventory.innerContainer.TryAdd(thing, canMergeWithExistingStacks: false))
 				{
 					actor.jobs.curDriver.EndJobWith(JobCondition.Incompletable);
 					return;

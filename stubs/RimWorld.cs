@@ -90,7 +90,7 @@ namespace RimWorld
 			yield return ToilMaker.MakeToil("Reserve");
 			yield return GoTo(TargetIndex.B);
 			Toil take = ToilMaker.MakeToil("TakeToInventory");
-			take.initAction = () => pawn.inventory.innerContainer.TryAdd(job.targetB.Thing);
+			take.initAction = () => pawn.inventory.innerContainer.TryAdd(job.targetB.Thing, canMergeWithExistingStacks: false);
 			yield return take;
 			yield return GoTo(TargetIndex.A);
 			yield return FeedBabyFoodFromInventory();

@@ -14,12 +14,17 @@ namespace Verse
 		public bool IngestibleNow => !Destroyed && def.ingestible != null;
 	}
 
-	// A thing has one holder: adding a thing already held changes nothing.
+	// A thing has one holder: adding a thing already held changes nothing. A thing that may merge
+	// joins a held stack of its def and is destroyed.
 	public sealed class ThingOwner<T> : List<T> where T : Thing
 	{
-		public bool TryAdd(T item)
+		public bool TryAdd(T item, bool canMergeWithExistingStacks = true)
 		{
-			if (!Contains(item)) Add(item);
+			T stack = canMergeWithExistingStacks ? Find(held => held != item && held.def == item.def) : null;
+			if (stack == null && !Contains(item)) Add(item);
+			if (stack == null) return true;
+			stack.stackCount += item.stackCount;
+			item.Destroy();
 			return true;
 		}
 	}
