@@ -20,9 +20,13 @@ namespace Verse
 	{
 		public bool TryAdd(T item, bool canMergeWithExistingStacks = true)
 		{
-			T stack = canMergeWithExistingStacks ? Find(held => held != item && held.def == item.def) : null;
-			if (stack == null && !Contains(item)) Add(item);
-			if (stack == null) return true;
+			if (Contains(item)) return true;
+			T stack = canMergeWithExistingStacks ? Find(held => held.def == item.def) : null;
+			if (stack == null)
+			{
+				Add(item);
+				return true;
+			}
 			stack.stackCount += item.stackCount;
 			item.Destroy();
 			return true;
