@@ -67,21 +67,21 @@ namespace BabiesEatAnything
 				Widgets.Label(new Rect(viewRect.x, y, viewRect.width, Text.LineHeight), group.Name);
 				y += Text.LineHeight + 4f;
 
-				foreach (ThingDef jelly in group.Foods)
+				foreach (ThingDef food in group.Foods)
 				{
 					Rect row = new Rect(viewRect.x, y, viewRect.width, 24f);
-					Widgets.DefIcon(new Rect(row.x, row.y, 24f, 24f), jelly);
+					Widgets.DefIcon(new Rect(row.x, row.y, 24f, 24f), food);
 
-					bool shown = Settings.IsShown(jelly);
+					bool shown = Settings.IsShown(food);
 					bool previous = shown;
 					Widgets.Checkbox(new Vector2(row.x + 32f, row.y), ref shown, 24f, false, true);
-					Widgets.Label(new Rect(row.x + 60f, row.y + 2f, row.width - 60f, 24f), $"{jelly.LabelCap} ({jelly.defName})");
+					Widgets.Label(new Rect(row.x + 60f, row.y + 2f, row.width - 60f, 24f), $"{food.LabelCap} ({food.defName})");
 
 					// The settings change and the cache is invalidated only when the checkbox
 					// actually flipped.
 					if (shown != previous)
 					{
-						Settings.SetShown(jelly, shown);
+						Settings.SetShown(food, shown);
 						BabiesEatAnythingCache.MarkDirty();
 					}
 
