@@ -156,13 +156,13 @@ namespace BabiesEatAnything
 			toil.initAction = delegate
 			{
 				Pawn actor = toil.actor;
-				Building_NutrientPasteDispenser building_NutrientPasteDispenser = actor.jobs.curJob.GetTarget(ind).Thing as Building_NutrientPasteDispenser;
-				if (building_NutrientPasteDispenser == null)
+				Building_NutrientPasteDispenser dispenser = actor.jobs.curJob.GetTarget(ind).Thing as Building_NutrientPasteDispenser;
+				if (dispenser == null)
 				{
 					actor.jobs.curDriver.EndJobWith(JobCondition.Incompletable);
 					return;
 				}
-				Thing thing = building_NutrientPasteDispenser.TryDispenseFood();
+				Thing thing = dispenser.TryDispenseFood();
 				if (thing == null || actor.inventory == null || !actor.inventory.innerContainer.TryAdd(thing, canMergeWithExistingStacks: false))
 				{
 					actor.jobs.curDriver.EndJobWith(JobCondition.Incompletable);
