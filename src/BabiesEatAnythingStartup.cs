@@ -254,13 +254,11 @@ namespace BabiesEatAnything
 		/// </summary>
 		private static bool HasValidBaby(JobDriver_BottleFeedBaby driver)
 		{
-			bool result;
 			if (driver?.pawn?.jobs != null)
 			{
 				if (driver.job != null)
 				{
-					result = driver.pawn.jobs.curDriver == driver;
-					return result != false && HasValidFinishBaby(driver);
+					return driver.pawn.jobs.curDriver == driver && HasValidFinishBaby(driver);
 				}
 			}
 			return false;
@@ -272,11 +270,9 @@ namespace BabiesEatAnything
 		private static bool HasValidFinishBaby(JobDriver_BottleFeedBaby driver)
 		{
 			Pawn pawn = driver?.job?.targetA.Thing as Pawn;
-			int result;
 			if (pawn != null && !pawn.Destroyed && !pawn.Dead)
 			{
-				result = ((pawn.needs?.food != null) ? 1 : 0);
-				return result != 0;
+				return pawn.needs?.food != null;
 			}
 			return false;
 		}
